@@ -19,10 +19,13 @@ namespace RobotTests
             CountdownEvent steps = new CountdownEvent(2);
             Circles.NetworkCommunicator circlesComm = new Circles.NetworkCommunicator();
             circlesComm.SpeedChanged += (sender, e) => circles.Add(e.Value);
-            circlesComm.Step += (sender, e) => steps.Signal();
+            // Dispose closes the socket and then aborts the listener, and a listener that polls the
+            // closed socket in between brings the test run down; so each is held in its step
+            // handler until the abort ends it.
+            circlesComm.Step += (sender, e) => { steps.Signal(); Thread.Sleep(Timeout.Infinite); };
             RobotTemplate.NetworkCommunicator templateComm = new RobotTemplate.NetworkCommunicator();
             templateComm.SpeedChanged += (sender, e) => template.Add(e.Value);
-            templateComm.Step += (sender, e) => steps.Signal();
+            templateComm.Step += (sender, e) => { steps.Signal(); Thread.Sleep(Timeout.Infinite); };
 
             using (FakeArena circlesArena = new FakeArena(args => circlesComm.Connect(args[0], int.Parse(args[1]))))
             using (FakeArena templateArena = new FakeArena(args => templateComm.Connect(args[0], int.Parse(args[1]))))
