@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
@@ -255,17 +256,17 @@ namespace Circles
 
 		public void Scan(float scanAngle)
 		{
-			this.SendText("SCN" + scanAngle.ToString());
+			this.SendText("SCN" + scanAngle.ToString(CultureInfo.InvariantCulture));
 		}
 
 		public void Shoot(float gunOffset)
 		{
-			this.SendText("GUN" + gunOffset.ToString());
+			this.SendText("GUN" + gunOffset.ToString(CultureInfo.InvariantCulture));
 		}
 
 		private void Set(string name, float value)
 		{
-			string text = "SET" + name + "|" + value.ToString();
+			string text = "SET" + name + "|" + value.ToString(CultureInfo.InvariantCulture);
 			this.SendText(text);
 		}
 
@@ -314,11 +315,14 @@ namespace Circles
 		/// </summary>
 		public void Dispose()
 		{
+			if (listener != null && listener.IsAlive)
+			{
+				listener.Abort();
+				listener.Join();
+			}
+
 			if (client.Connected)
 				client.Close();
-
-			if (listener.IsAlive)
-				listener.Abort();
 
             listener = null;
             client = null;
@@ -328,7 +332,7 @@ namespace Circles
 		{
 			// Sent as one write holding four SET commands joined by ';'. SendText appends the
 			// final ';'.
-			this.SendText(string.Concat(new string[] { "SETNAME|", this.Name, ";SETAUTHOR|", this.Author, ";SETDESCRIPTION|", this.Description, ";SETVERSON|", this.Version }));
+			this.SendText(string.Concat(new string[] { "SETNAME|", this.Name, ";SETAUTHOR|", this.Author, ";SETDESCRIPTION|", this.Description, ";SETVERSION|", this.Version }));
 		}
 
 		/// <summary>
@@ -345,37 +349,37 @@ namespace Circles
 				// IsInterned returns null for strings not in the intern pool. The literals
 				// compared here are interned, so a matching name still compares equal.
 				str = string.IsInterned(str);
-				if ((str == "SPEED") && float.TryParse(value, out result) && (result != m_Speed))
+				if ((str == "SPEED") && float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result) && (result != m_Speed))
 				{
 					m_Speed = result;
 					if (SpeedChanged != null)
 						this.SpeedChanged(this, new FloatEventArgs(result));
 				}
-				else if ((str == "DIRECTION") && float.TryParse(value, out result) && (result != m_Direction))
+				else if ((str == "DIRECTION") && float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result) && (result != m_Direction))
 				{
 					m_Direction = result;
 					if (DirectionChanged != null)
 						this.DirectionChanged(this, new FloatEventArgs(result));
 				}
-				else if ((str == "RSPEED") && float.TryParse(value, out result) && (result != m_RSpeed))
+				else if ((str == "RSPEED") && float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result) && (result != m_RSpeed))
 				{
 					m_RSpeed = result;
 					if (RotationalSpeedChanged != null)
 						this.RotationalSpeedChanged(this, new FloatEventArgs(result));
 				}
-				else if ((str == "HEADING") && float.TryParse(value, out result) && (result != m_Heading))
+				else if ((str == "HEADING") && float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result) && (result != m_Heading))
 				{
 					m_Heading = result;
 					if (HeadingChanged != null)
 						this.HeadingChanged(this, new FloatEventArgs(result));
 				}
-				else if ((str == "HEALTH") && float.TryParse(value, out result) && (result != m_Health))
+				else if ((str == "HEALTH") && float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result) && (result != m_Health))
 				{
 					m_Health = result;
 					if (HealthChanged != null)
 						this.HealthChanged(this, new FloatEventArgs(result));
 				}
-				else if ((str == "TIMER") && float.TryParse(value, out result) && (result != m_Timer))
+				else if ((str == "TIMER") && float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result) && (result != m_Timer))
 				{
 					m_Timer = result;
 					if (CooldownTimerChanged != null)
@@ -391,7 +395,7 @@ namespace Circles
 		private void StepHandler(string dt)
 		{
 			float result;
-			if (float.TryParse(dt, out result) && (this.Step != null))
+			if (float.TryParse(dt, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result) && (this.Step != null))
 				this.Step(this, new FloatEventArgs(result));
 		}
 
@@ -462,6 +466,9 @@ namespace Circles
                 while (client != null && client.Connected && client.Available == 0)
 				{
 					Thread.Sleep(33);
+					// Readable with nothing to read: the server closed the connection.
+					if (client.Client.Poll(0, SelectMode.SelectRead) && client.Available == 0)
+						return;
 				}
 
 				byte[] buffer = new byte[client.Available];

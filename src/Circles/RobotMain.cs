@@ -130,7 +130,8 @@ namespace Circles
                 }
 
                 Comm.Wheels = 5;
-                Comm.Throttle = 1;
+                if (stop_time < 2)
+                    Comm.Throttle = 1;
             }
             else
             {
@@ -149,8 +150,7 @@ namespace Circles
 	
 
 		/// <summary>
-		/// Opponents closer than 40 are dropped. Since following is now false, the else branch
-		/// takes the same result as the new target.
+		/// Opponents closer than 40 are dropped, and the bot stops following.
 		/// </summary>
 		public void OnRobotScanned(object sender, ScanResultEventArgs result)
 		{
@@ -159,8 +159,7 @@ namespace Circles
                 following = false;
                 target = null;
             }
-
-			if (following)
+			else if (following)
 			{
                 // While following, another robot's result is accepted only after more than three
                 // scans without a match.
@@ -224,7 +223,7 @@ namespace Circles
        
         private bool b = false;
 
-        private bool running = false;
+        private bool running = true;
 
         /// <summary>
         /// Arguments: "-i" prints the identity, otherwise host and port. With no arguments, args[0]
@@ -270,7 +269,6 @@ namespace Circles
         /// </summary>
         private void Start()
         {
-            this.running = true;
             while (running && this.Comm.Connected)
             {
                 System.Threading.Thread.Sleep(100);

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace Circles
 {
@@ -79,8 +80,9 @@ namespace Circles
         public static bool TryParse(string value, out ScanResult result)
         {
             result = null;
-            // Fewer than six fields throws IndexOutOfRange instead of returning false.
             string[] args = value.Split("|".ToCharArray());
+            if (args.Length < 6)
+                return false;
             int id;
             if (!int.TryParse(args[0], out id))
                 return false;
@@ -88,16 +90,16 @@ namespace Circles
             byte type;
             
             float distance;
-            if (!float.TryParse(args[1], out distance))
+            if (!float.TryParse(args[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out distance))
                 return false;
             float angle;
-            if (!float.TryParse(args[2], out angle))
+            if (!float.TryParse(args[2], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out angle))
                 return false;
 
 			float targetDirection, targetSpeed;
-            if (!float.TryParse(args[3], out targetDirection))
+            if (!float.TryParse(args[3], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out targetDirection))
                 return false;
-            if (!float.TryParse(args[4], out targetSpeed))
+            if (!float.TryParse(args[4], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out targetSpeed))
                 return false;
             // Any byte is accepted, so the cast can produce a BodyType that is not one of the
             // named values.

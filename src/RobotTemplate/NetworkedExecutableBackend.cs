@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using System.Net.Sockets;
 using System.Threading;
@@ -266,20 +267,19 @@ namespace RobotTemplate
 
         public void Scan(float scanAngle)
         {
-            // float.ToString uses the current culture, so the arena sees whatever decimal
-            // separator that culture gives.
-            SendText("SCN" + scanAngle.ToString());
+            // Written in the invariant culture, so the arena always sees a '.' decimal separator.
+            SendText("SCN" + scanAngle.ToString(CultureInfo.InvariantCulture));
         }
 
         public void Shoot(float gunOffset)
         {
-            SendText("GUN" + gunOffset.ToString());
+            SendText("GUN" + gunOffset.ToString(CultureInfo.InvariantCulture));
         }
 
         private void Set(String name, float value)
         {
             // Example: Set("TURN", 0.5f) sends "SETTURN|0.5;".
-            String command = "SET" + name + "|" + value.ToString();
+            String command = "SET" + name + "|" + value.ToString(CultureInfo.InvariantCulture);
             SendText(command);
         }
 
@@ -323,13 +323,15 @@ namespace RobotTemplate
         {
             // Calling this twice throws, because client and listener are null after the first
             // call.
+            // The listener ends before the client closes, so it never reads a closed client.
+            if (listener != null && listener.IsAlive)
+            {
+                listener.Abort();
+                listener.Join();
+            }
             if (client.Connected)
             {
                 client.Close();
-            }
-            if (listener.IsAlive)
-            {
-                listener.Abort();
             }
 
             listener = null;
@@ -339,7 +341,7 @@ namespace RobotTemplate
         private void WelcomeHandler()
         {
             // One write carries four commands; SendText adds the last ';'.
-            SendText(String.Format("SETNAME|{0};SETAUTHOR|{1};SETDESCRIPTION|{2};SETVERSON|{3}", Name, Author, Description, Version));
+            SendText(String.Format("SETNAME|{0};SETAUTHOR|{1};SETDESCRIPTION|{2};SETVERSION|{3}", Name, Author, Description, Version));
         }
 
         private void SetHandler(String name, String value)
@@ -353,7 +355,7 @@ namespace RobotTemplate
                     float speed;
                     // Values that fail to parse are dropped without raising anything, and an
                     // unchanged value raises no event.
-                    if (float.TryParse(value, out speed))
+                    if (float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out speed))
                     {
                         if (speed != m_Speed)
                         {
@@ -367,7 +369,7 @@ namespace RobotTemplate
                     break;
                 case "DIRECTION":
                     float direction;
-                    if (float.TryParse(value, out direction))
+                    if (float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out direction))
                     {
                         if (direction != m_Direction)
                         {
@@ -381,7 +383,7 @@ namespace RobotTemplate
                     break;
                 case "RSPEED":
                     float rspeed;
-                    if (float.TryParse(value, out rspeed))
+                    if (float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out rspeed))
                     {
                         if (rspeed != m_RSpeed)
                         {
@@ -395,7 +397,7 @@ namespace RobotTemplate
                     break;
                 case "HEADING":
                     float heading;
-                    if (float.TryParse(value, out heading))
+                    if (float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out heading))
                     {
                         if (heading != m_Heading)
                         {
@@ -410,7 +412,7 @@ namespace RobotTemplate
                     break;
                 case "HEALTH":
                     float health;
-                    if (float.TryParse(value, out health))
+                    if (float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out health))
                     {
                         if (health != m_Health)
                         {
@@ -424,7 +426,7 @@ namespace RobotTemplate
                     break;
                 case "TIMER":
                     float timer;
-                    if (float.TryParse(value, out timer))
+                    if (float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out timer))
                     {
                         if (timer != m_Timer)
                         {
@@ -456,7 +458,7 @@ namespace RobotTemplate
         private void StepHandler(String dt)
         {
             float val;
-            if (float.TryParse(dt, out val))
+            if (float.TryParse(dt, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out val))
             {
                 if (Step != null)
                 {
@@ -513,10 +515,15 @@ namespace RobotTemplate
                 while ((client != null) && client.Connected && client.Available == 0)
                 {
                     System.Threading.Thread.Sleep(33);
+                    // Readable with nothing to read: the arena closed the connection.
+                    if (client.Client.Poll(0, SelectMode.SelectRead) && client.Available == 0)
+                    {
+                        return;
+                    }
                 }
 
-                // Available is read again here; if the client closed during the wait, this reads
-                // zero bytes and the outer loop then ends.
+                // Available is read again here; a connection that the arena closed has already
+                // ended the wait above.
                 byte[] newData = new byte[client.Available];
                 client.GetStream().Read(newData, 0, newData.Length);
 
@@ -698,13 +705,16 @@ namespace RobotTemplate
         }
 
         /// <summary>
-        /// Expects id|distance|angle|direction|speed|type; fewer than six fields throws on indexing
-        /// instead of returning false.
+        /// Expects id|distance|angle|direction|speed|type.
         /// </summary>
         public static bool TryParse(string value, out ScanResult result)
         {
             result = null;
             String[] items = value.Split("|".ToCharArray());
+            if (items.Length < 6)
+            {
+                return false;
+            }
             int id;
             if (!int.TryParse(items[0], out id))
             {
@@ -712,23 +722,23 @@ namespace RobotTemplate
             }
             byte type;
             float distance;
-            if (!float.TryParse(items[1], out distance))
+            if (!float.TryParse(items[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out distance))
             {
                 return false;
             }
             float angle;
-            if (!float.TryParse(items[2], out angle))
+            if (!float.TryParse(items[2], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out angle))
             {
                 return false;
             }
             float speed, direction;
             // The wire order is direction before speed, while the constructor takes speed before
             // direction.
-            if (!float.TryParse(items[3], out direction))
+            if (!float.TryParse(items[3], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out direction))
             {
                 return false;
             }
-            if (!float.TryParse(items[4], out speed))
+            if (!float.TryParse(items[4], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out speed))
             {
                 return false;
             }

@@ -9,7 +9,7 @@ namespace RobotTemplate
     class RobotMain
     {
         public NetworkCommunicator Comm = new NetworkCommunicator();
-        private bool running;
+        private bool running = true;
         
 
         /// <summary>
@@ -114,8 +114,6 @@ namespace RobotTemplate
         }
         private void Start()
         {
-            running = true;
-
             // Callbacks run on the listener thread, so this thread just polls every 100 ms until
             // death or disconnect.
             while (running && Comm.Connected)

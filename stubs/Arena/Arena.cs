@@ -158,7 +158,7 @@ namespace Arena
                     {
                         m_Controls[pair[0]] = value;
                     }
-                    else if (pair[0] == "NAME" || pair[0] == "AUTHOR" || pair[0] == "DESCRIPTION" || pair[0] == "VERSON")
+                    else if (pair[0] == "NAME" || pair[0] == "AUTHOR" || pair[0] == "DESCRIPTION" || pair[0] == "VERSION")
                     {
                         m_IdentityCount++;
                     }

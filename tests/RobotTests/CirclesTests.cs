@@ -18,7 +18,7 @@ namespace RobotTests
             using (FakeArena arena = new FakeArena(RobotMain.Main))
             {
                 arena.Send("WEL;");
-                arena.Expect("SETNAME|Circles", "SETAUTHOR|Alex Example", "SETDESCRIPTION|A simple robot with a simple mind", "SETVERSON|1.0.0");
+                arena.Expect("SETNAME|Circles", "SETAUTHOR|Alex Example", "SETDESCRIPTION|A simple robot with a simple mind", "SETVERSION|1.0.0");
                 arena.Send("STP0.1;");
                 arena.Expect("SCN9", "SETTURN|5", "SETTHROTTLE|1");
                 arena.Send("RES1|50|10|0|0|1;SETTIMER|1;SETTIMER|0;");
@@ -29,7 +29,7 @@ namespace RobotTests
         }
 
         [Fact]
-        public void WhileFollowingTakesAnotherRobotOnlyWhenItIsCloserThan40()
+        public void WhileFollowingIgnoresAnotherRobotAndDropsOneCloserThan40()
         {
             using (FakeArena arena = StartFollowing())
             {
@@ -40,7 +40,7 @@ namespace RobotTests
                 arena.Send("RES2|60|-5|0|0|1;" + GunReady);
                 arena.Expect("SCN9");
                 arena.Send("RES2|30|-5|0|0|1;" + GunReady);
-                arena.Expect("GUN-6");
+                arena.Expect("SCN9");
             }
         }
 
@@ -54,16 +54,13 @@ namespace RobotTests
                 // Moving, however long the step: not stuck, so the next command is the scan.
                 arena.Send("SETSPEED|1;STP5;" + GunReady);
                 arena.Expect("SCN9");
-                arena.Send("SETSPEED|0;STP2.5;");
-                arena.Expect("SETTHROTTLE|-1");
+                // The reverse is not taken back in the same step.
+                arena.Send("SETSPEED|0;STP2.5;" + GunReady);
+                arena.Expect("SETTHROTTLE|-1", "SCN9");
                 // Direction opposite the heading is read as reversing, which at speed drains the
-                // stuck time, so a short stop after it does not count as stuck.
+                // stuck time and ends the reverse, so a short stop after it does not count as stuck.
                 arena.Send("SETSPEED|1;SETDIRECTION|180;STP7;SETSPEED|0;SETDIRECTION|0;STP1;" + GunReady);
-                string command;
-                while ((command = arena.Next()) != "SCN9")
-                {
-                    Assert.NotEqual("SETTHROTTLE|-1", command);
-                }
+                arena.Expect("SETTHROTTLE|1", "SCN9");
             }
         }
 

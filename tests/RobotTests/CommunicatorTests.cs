@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Threading;
 using Xunit;
 
@@ -9,54 +11,97 @@ namespace RobotTests
     /// </summary>
     public class CommunicatorTests
     {
-        private const string Speeds = "SETSPEED|2;SETSPEED|2;SETSPEED|3;STP1;";
+        private const string Speeds = "SETSPEED|2.5;SETSPEED|2.5;SETSPEED|3;STP1;";
 
         [Fact]
-        public void ASetValueRaisesItsEventOnlyWhenItChanges()
+        public void ASetValueRaisesItsEventOnlyWhenItChangesAndNumbersTakeAPointInAnyCulture()
         {
             List<float> circles = new List<float>();
             List<float> template = new List<float>();
             CountdownEvent steps = new CountdownEvent(2);
             Circles.NetworkCommunicator circlesComm = new Circles.NetworkCommunicator();
             circlesComm.SpeedChanged += (sender, e) => circles.Add(e.Value);
-            // Dispose closes the socket and then aborts the listener, and a listener that polls the
-            // closed socket in between brings the test run down; so each is held in its step
-            // handler until the abort ends it.
-            circlesComm.Step += (sender, e) => { steps.Signal(); Thread.Sleep(Timeout.Infinite); };
+            circlesComm.Step += (sender, e) => steps.Signal();
             RobotTemplate.NetworkCommunicator templateComm = new RobotTemplate.NetworkCommunicator();
             templateComm.SpeedChanged += (sender, e) => template.Add(e.Value);
-            templateComm.Step += (sender, e) => { steps.Signal(); Thread.Sleep(Timeout.Infinite); };
+            templateComm.Step += (sender, e) => steps.Signal();
 
-            using (FakeArena circlesArena = new FakeArena(args => circlesComm.Connect(args[0], int.Parse(args[1]))))
-            using (FakeArena templateArena = new FakeArena(args => templateComm.Connect(args[0], int.Parse(args[1]))))
+            InCommaCulture(() =>
             {
-                try
+                using (FakeArena circlesArena = new FakeArena(args => circlesComm.Connect(args[0], int.Parse(args[1]))))
+                using (FakeArena templateArena = new FakeArena(args => templateComm.Connect(args[0], int.Parse(args[1]))))
                 {
-                    circlesArena.Send(Speeds);
-                    templateArena.Send(Speeds);
-                    Assert.True(steps.Wait(5000));
+                    try
+                    {
+                        circlesArena.Send(Speeds);
+                        templateArena.Send(Speeds);
+                        Assert.True(steps.Wait(5000));
+                        circlesComm.Throttle = 0.5f;
+                        templateComm.Throttle = 0.5f;
+                        circlesArena.Expect("SETTHROTTLE|0.5");
+                        templateArena.Expect("SETTHROTTLE|0.5");
+                    }
+                    finally
+                    {
+                        circlesComm.Dispose();
+                        templateComm.Dispose();
+                    }
                 }
-                finally
-                {
-                    circlesComm.Dispose();
-                    templateComm.Dispose();
-                }
-            }
-            Assert.Equal(new[] { 2f, 3f }, circles);
-            Assert.Equal(new[] { 2f, 3f }, template);
+            });
+            Assert.Equal(new[] { 2.5f, 3f }, circles);
+            Assert.Equal(new[] { 2.5f, 3f }, template);
         }
 
         [Fact]
-        public void ScanResultReadsDirectionBeforeSpeedAndRefusesAFieldThatIsNoNumber()
+        public void DisposesWithoutHavingConnected()
         {
-            Circles.ScanResult circles;
-            RobotTemplate.ScanResult template;
-            Assert.True(Circles.ScanResult.TryParse("1|50|10|90|3|1", out circles));
-            Assert.True(RobotTemplate.ScanResult.TryParse("1|50|10|90|3|1", out template));
-            Assert.Equal(new[] { 90f, 3f }, new[] { circles.Direction, circles.Speed });
-            Assert.Equal(new[] { 90f, 3f }, new[] { template.Direction, template.Speed });
+            new Circles.NetworkCommunicator().Dispose();
+            new RobotTemplate.NetworkCommunicator().Dispose();
+        }
+
+        [Fact]
+        public void EachRobotEndsWhenTheArenaHangsUp()
+        {
+            using (FakeArena circles = new FakeArena(Circles.RobotMain.Main))
+            using (FakeArena template = new FakeArena(RobotTemplate.RobotMain.Main))
+            {
+                Assert.True(circles.HangUp());
+                Assert.True(template.HangUp());
+            }
+        }
+
+        [Fact]
+        public void ScanResultReadsDirectionBeforeSpeedAndRefusesAFieldThatIsNoNumberOrAShortMessage()
+        {
+            Circles.ScanResult circles = null;
+            RobotTemplate.ScanResult template = null;
+            InCommaCulture(() =>
+            {
+                Assert.True(Circles.ScanResult.TryParse("1|50|10|90.5|3|1", out circles));
+                Assert.True(RobotTemplate.ScanResult.TryParse("1|50|10|90.5|3|1", out template));
+            });
+            Assert.Equal(new[] { 90.5f, 3f }, new[] { circles.Direction, circles.Speed });
+            Assert.Equal(new[] { 90.5f, 3f }, new[] { template.Direction, template.Speed });
             Assert.False(Circles.ScanResult.TryParse("1|50|x|90|3|1", out circles));
             Assert.False(RobotTemplate.ScanResult.TryParse("1|50|x|90|3|1", out template));
+            Assert.False(Circles.ScanResult.TryParse("1|50|10", out circles));
+            Assert.False(RobotTemplate.ScanResult.TryParse("1|50|10", out template));
+        }
+
+        /// <summary>
+        /// Runs with a culture that writes decimals with a comma, on every thread that sets none.
+        /// </summary>
+        private static void InCommaCulture(Action run)
+        {
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                run();
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
         }
     }
 }

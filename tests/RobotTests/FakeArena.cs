@@ -18,7 +18,7 @@ namespace RobotTests
     public class FakeArena : IDisposable
     {
         private readonly TextWriter m_OldOutput = Console.Out;
-        private readonly StringWriter m_Output = new RobotOutput();
+        private readonly StringWriter m_Output = new StringWriter();
         private readonly Thread m_Robot;
         private readonly TcpClient m_Client;
 
@@ -95,18 +95,21 @@ namespace RobotTests
         }
 
         /// <summary>
-        /// Tells the robot it died, and says whether its start has returned. The arena lets time
-        /// pass before a death; here the robot is first left to reach its wait loop, which marks it
-        /// running only after it has connected, so that the death is not overwritten. The second
-        /// death message holds the listener in RobotOutput while the robot disposes.
+        /// Tells the robot it died, and says whether its start has returned.
         /// </summary>
         public bool Kill()
         {
-            while (m_Robot.IsAlive && (m_Robot.ThreadState & ThreadState.WaitSleepJoin) == 0)
-            {
-                Thread.Sleep(10);
-            }
-            Send("SETALIVE|false;SETALIVE|false;");
+            Send("SETALIVE|false;");
+            return m_Robot.Join(5000);
+        }
+
+        /// <summary>
+        /// Closes the connection as an arena that goes away does, and says whether the robot's
+        /// start has returned.
+        /// </summary>
+        public bool HangUp()
+        {
+            m_Client.Close();
             return m_Robot.Join(5000);
         }
 
@@ -119,24 +122,6 @@ namespace RobotTests
             }
             m_Client.Close();
             Console.SetOut(m_OldOutput);
-        }
-
-        /// <summary>
-        /// A robot disposes its connection by closing the socket and then aborting its listener
-        /// thread. A listener that polls the closed socket in between throws, and Mono then brings
-        /// the whole test run down. So once DIED is printed, a later print, the robot's answer to
-        /// the second death message, holds its listener here until the abort ends it.
-        /// </summary>
-        private class RobotOutput : StringWriter
-        {
-            public override void WriteLine(string value)
-            {
-                if (ToString().Contains("DIED"))
-                {
-                    Thread.Sleep(Timeout.Infinite);
-                }
-                base.WriteLine(value);
-            }
         }
     }
 }

@@ -18,7 +18,7 @@ namespace RobotTests
             using (FakeArena arena = new FakeArena(RobotMain.Main))
             {
                 arena.Send("WEL;");
-                arena.Expect("SETNAME|Robot Template", "SETAUTHOR|Nobody", "SETDESCRIPTION|A blank template robot.", "SETVERSON|0.0.0");
+                arena.Expect("SETNAME|Robot Template", "SETAUTHOR|Nobody", "SETDESCRIPTION|A blank template robot.", "SETVERSION|0.0.0");
                 Assert.True(arena.Kill());
                 Assert.Contains("DIED", arena.Output);
             }
