@@ -50,16 +50,14 @@ namespace Circles
 		{
 			get
 			{
-				object obj2 = syncRoot;
-				lock (obj2)
+				lock (syncRoot)
 				{
 					return m_Name;
 				}
 			}
 			set
 			{
-				object obj2 = syncRoot;
-				lock (obj2)
+				lock (syncRoot)
 				{
 					m_Name = value;
 				}
@@ -70,16 +68,14 @@ namespace Circles
 		{
 			get
 			{
-				object obj2 = syncRoot;
-				lock (obj2)
+				lock (syncRoot)
 				{
 					return m_Author;
 				}
 			}
 			set
 			{
-				object obj2 = syncRoot;
-				lock (obj2)
+				lock (syncRoot)
 				{
 					m_Author = value;
 				}
@@ -90,16 +86,14 @@ namespace Circles
 		{
 			get
 			{
-				object obj2 = syncRoot;
-				lock (obj2)
+				lock (syncRoot)
 				{
 					return m_Description;
 				}
 			}
 			set
 			{
-				object obj2 = syncRoot;
-				lock (obj2)
+				lock (syncRoot)
 				{
 					m_Description = value;
 				}
@@ -110,16 +104,14 @@ namespace Circles
 		{
 			get
 			{
-				object obj2 = syncRoot;
-				lock (obj2)
+				lock (syncRoot)
 				{
 					return m_Version;
 				}
 			}
 			set
 			{
-				object obj2 = syncRoot;
-				lock (obj2)
+				lock (syncRoot)
 				{
 					m_Version = value;
 				}
@@ -134,16 +126,14 @@ namespace Circles
 		{
 			get
 			{
-				object obj2 = syncRoot;
-				lock (obj2)
+				lock (syncRoot)
 				{
 					return m_Wheels;
 				}
 			}
 			set
 			{
-				object obj2 = syncRoot;
-				lock (obj2)
+				lock (syncRoot)
 				{
 					if (m_Wheels != value)
 						this.Set("TURN", value);
@@ -156,16 +146,14 @@ namespace Circles
 		{
 			get
 			{
-				object obj2 = syncRoot;
-				lock (obj2)
+				lock (syncRoot)
 				{
 					return m_Turret;
 				}
 			}
 			set
 			{
-				object obj2 = syncRoot;
-				lock (obj2)
+				lock (syncRoot)
 				{
 					if (m_Turret != value)
 						this.Set("TURRET", value);
@@ -178,16 +166,14 @@ namespace Circles
 		{
 			get
 			{
-				object obj2 = syncRoot;
-				lock (obj2)
+				lock (syncRoot)
 				{
 					return m_Throttle;
 				}
 			}
 			set
 			{
-				object obj2 = syncRoot;
-				lock (obj2)
+				lock (syncRoot)
 				{
 					if (m_Throttle != value)
 						this.Set("THROTTLE", value);
