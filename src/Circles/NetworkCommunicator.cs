@@ -328,53 +328,47 @@ namespace Circles
 		private void SetHandler(string name, string value)
 		{
 			float result;
-			bool flag;
-			string str = name.ToUpper();
-			if (str != null)
+			bool alive;
+			string key = name.ToUpper();
+			if ((key == "SPEED") && float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result) && (result != m_Speed))
 			{
-				// IsInterned returns null for strings not in the intern pool. The literals
-				// compared here are interned, so a matching name still compares equal.
-				str = string.IsInterned(str);
-				if ((str == "SPEED") && float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result) && (result != m_Speed))
-				{
-					m_Speed = result;
-					if (SpeedChanged != null)
-						this.SpeedChanged(this, new FloatEventArgs(result));
-				}
-				else if ((str == "DIRECTION") && float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result) && (result != m_Direction))
-				{
-					m_Direction = result;
-					if (DirectionChanged != null)
-						this.DirectionChanged(this, new FloatEventArgs(result));
-				}
-				else if ((str == "RSPEED") && float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result) && (result != m_RSpeed))
-				{
-					m_RSpeed = result;
-					if (RotationalSpeedChanged != null)
-						this.RotationalSpeedChanged(this, new FloatEventArgs(result));
-				}
-				else if ((str == "HEADING") && float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result) && (result != m_Heading))
-				{
-					m_Heading = result;
-					if (HeadingChanged != null)
-						this.HeadingChanged(this, new FloatEventArgs(result));
-				}
-				else if ((str == "HEALTH") && float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result) && (result != m_Health))
-				{
-					m_Health = result;
-					if (HealthChanged != null)
-						this.HealthChanged(this, new FloatEventArgs(result));
-				}
-				else if ((str == "TIMER") && float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result) && (result != m_Timer))
-				{
-					m_Timer = result;
-					if (CooldownTimerChanged != null)
-						this.CooldownTimerChanged(this, new FloatEventArgs(result));
-				}
-				else if ((str == "ALIVE") && (Died != null) && bool.TryParse(value, out flag) && !flag)
-				{
-					this.Died(this, new EventArgs());
-				}
+				m_Speed = result;
+				if (SpeedChanged != null)
+					this.SpeedChanged(this, new FloatEventArgs(result));
+			}
+			else if ((key == "DIRECTION") && float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result) && (result != m_Direction))
+			{
+				m_Direction = result;
+				if (DirectionChanged != null)
+					this.DirectionChanged(this, new FloatEventArgs(result));
+			}
+			else if ((key == "RSPEED") && float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result) && (result != m_RSpeed))
+			{
+				m_RSpeed = result;
+				if (RotationalSpeedChanged != null)
+					this.RotationalSpeedChanged(this, new FloatEventArgs(result));
+			}
+			else if ((key == "HEADING") && float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result) && (result != m_Heading))
+			{
+				m_Heading = result;
+				if (HeadingChanged != null)
+					this.HeadingChanged(this, new FloatEventArgs(result));
+			}
+			else if ((key == "HEALTH") && float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result) && (result != m_Health))
+			{
+				m_Health = result;
+				if (HealthChanged != null)
+					this.HealthChanged(this, new FloatEventArgs(result));
+			}
+			else if ((key == "TIMER") && float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result) && (result != m_Timer))
+			{
+				m_Timer = result;
+				if (CooldownTimerChanged != null)
+					this.CooldownTimerChanged(this, new FloatEventArgs(result));
+			}
+			else if ((key == "ALIVE") && (Died != null) && bool.TryParse(value, out alive) && !alive)
+			{
+				this.Died(this, new EventArgs());
 			}
 		}
 
@@ -394,30 +388,25 @@ namespace Circles
 			if (line.Length >= 3)
 			{
 				line = line.TrimEnd(new char[] { ';' });
-				string str = line.Substring(0, 3);
-				string[] strArray = line.Substring(3).Split("|".ToCharArray());
-				string str2 = str.ToUpper();
-				if (str2 != null)
+				string command = line.Substring(0, 3).ToUpper();
+				string[] arguments = line.Substring(3).Split("|".ToCharArray());
+				if (command == "SET")
 				{
-					str2 = string.IsInterned(str2);
-					if (str2 == "SET")
-					{
-						this.SetHandler(strArray[0], strArray[1]);
-					}
-					else if (str2 == "WEL")
-					{
-						this.WelcomeHandler();
-					}
-					else if (str2 == "STP")
-					{
-						this.StepHandler(strArray[0]);
-					}
-					else if (str2 == "RES")
-					{
-						ScanResult result;
-						if ((this.RobotScanned != null) && ScanResult.TryParse(line.Substring(3), out result))
-							this.RobotScanned(this, new ScanResultEventArgs(result));
-					}
+					this.SetHandler(arguments[0], arguments[1]);
+				}
+				else if (command == "WEL")
+				{
+					this.WelcomeHandler();
+				}
+				else if (command == "STP")
+				{
+					this.StepHandler(arguments[0]);
+				}
+				else if (command == "RES")
+				{
+					ScanResult result;
+					if ((this.RobotScanned != null) && ScanResult.TryParse(line.Substring(3), out result))
+						this.RobotScanned(this, new ScanResultEventArgs(result));
 				}
 			}
 		}
