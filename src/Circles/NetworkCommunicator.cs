@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using System.Runtime.CompilerServices;
 
 namespace Circles
 {
@@ -25,7 +23,7 @@ namespace Circles
 			m_Author = author;
 			m_Description = description;
 			syncRoot = new object();
-			client = new System.Net.Sockets.TcpClient();
+			client = new TcpClient();
 			this.Connect(host, port);
 		}
 
@@ -291,7 +289,7 @@ namespace Circles
 			client.Connect(host, port);
             do { }
             while (!client.Connected);
-			listener = new Thread(new ThreadStart(Listener));
+			listener = new Thread(Listener);
 			listener.Start();
 		}
 
@@ -318,7 +316,7 @@ namespace Circles
 		{
 			// Sent as one write holding four SET commands joined by ';'. SendText appends the
 			// final ';'.
-			this.SendText(string.Concat(new string[] { "SETNAME|", this.Name, ";SETAUTHOR|", this.Author, ";SETDESCRIPTION|", this.Description, ";SETVERSION|", this.Version }));
+			this.SendText("SETNAME|" + this.Name + ";SETAUTHOR|" + this.Author + ";SETDESCRIPTION|" + this.Description + ";SETVERSION|" + this.Version);
 		}
 
 		/// <summary>
@@ -387,7 +385,7 @@ namespace Circles
 		{
 			if (line.Length >= 3)
 			{
-				line = line.TrimEnd(new char[] { ';' });
+				line = line.TrimEnd(';');
 				string command = line.Substring(0, 3).ToUpper();
 				string[] arguments = line.Substring(3).Split("|".ToCharArray());
 				if (command == "SET")
@@ -446,18 +444,17 @@ namespace Circles
 						return;
 				}
 
-				byte[] buffer = new byte[client.Available];
+				byte[] newData = new byte[client.Available];
 
-				this.client.GetStream().Read(buffer, 0, buffer.Length);
+				this.client.GetStream().Read(newData, 0, newData.Length);
 
-				this.Buffer.AddRange(buffer);
+				this.Buffer.AddRange(newData);
 
                 int semi = -1;
 
-                // 59 is the ASCII code for ';'. Each complete message is removed, including its
-                // terminator, before it is handled, so the buffer is in order if the handler runs
-                // again.
-                while ((semi = this.Buffer.IndexOf(59)) >= 0)
+                // Each complete message is removed, including its terminator, before it is handled,
+                // so the buffer is in order if the handler runs again.
+                while ((semi = this.Buffer.IndexOf((byte)';')) >= 0)
                 {
 					string command = Encoding.ASCII.GetString(this.Buffer.GetRange(0, semi).ToArray());
                     this.Buffer.RemoveRange(0, semi + 1);
@@ -474,7 +471,7 @@ namespace Circles
 				int semi = -1;
 				for (int n = 0; n < buffer.Length; n++)
 				{
-					if (buffer[n] == 59)
+					if (buffer[n] == (byte)';')
 					{
 						semi = n;
 						break;
@@ -503,7 +500,7 @@ namespace Circles
 				}
 			}
 
-			client.GetStream().BeginRead(buffer, offset, buffer.Length - offset, new AsyncCallback(DataReceivedCallback), null);
+			client.GetStream().BeginRead(buffer, offset, buffer.Length - offset, DataReceivedCallback, null);
 		}
 		#endregion
 	}
