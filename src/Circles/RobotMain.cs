@@ -122,10 +122,10 @@ namespace Circles
             {
                 // The flag makes this first scan happen only once; later scans come from the
                 // cooldown handler.
-                if (!b)
+                if (!firstScanDone)
                 {
                     DoScan();
-                    b = true;
+                    firstScanDone = true;
                     following = false;
                 }
 
@@ -201,27 +201,27 @@ namespace Circles
 
 		private int scans
 		{
-			get { return s; }
-			set { s = value; }
+			get { return m_Scans; }
+			set { m_Scans = value; }
 		}
 
 		private int t_ID = -1;
-		private bool f = false;
+		private bool m_Following = false;
 		private bool following
 		{
-			get { return f; }
-			set { f = value; }
+			get { return m_Following; }
+			set { m_Following = value; }
 		}
 
         private int shots = 0;
 
 		private ScanResult target;
 
-		private int s;
+		private int m_Scans;
 
         private float stop_time = 0;
        
-        private bool b = false;
+        private bool firstScanDone = false;
 
         private bool running = true;
 
