@@ -347,8 +347,7 @@ namespace RobotTemplate
         private void SetHandler(String name, String value)
         {
             // Keys are matched case-insensitively; unknown keys are ignored.
-            String nu = name.ToUpper();
-            switch (nu)
+            switch (name.ToUpper())
             {
                 #region SET
                 case "SPEED":
@@ -407,7 +406,6 @@ namespace RobotTemplate
                                 HeadingChanged(this, new FloatEventArgs(heading));
                             }
                         }
-                        break;
                     }
                     break;
                 case "HEALTH":
@@ -553,28 +551,27 @@ namespace RobotTemplate
             {
                 int bytesRead = client.GetStream().EndRead(ar);
 
-                #region 
-                int indexOfNull = -1;
+                int commandEnd = -1;
                 for(int t = 0; t < buffer.Length; t++)
                 {
                     if(buffer[t] == (byte)';')
                     {
-                        indexOfNull = t;
+                        commandEnd = t;
                         break;
                     }
                 }
 
-                if(indexOfNull >= 0)
+                if(commandEnd >= 0)
                 {
-                    offset = indexOfNull;
+                    offset = commandEnd;
 
-                    String text = System.Text.Encoding.ASCII.GetString(buffer, 0, indexOfNull);
+                    String text = System.Text.Encoding.ASCII.GetString(buffer, 0, commandEnd);
 
                     var buff = buffer;
                     buffer = new byte[buffer.Length];
-                    for(int i = indexOfNull; i < buff.Length; i++)
+                    for(int i = commandEnd; i < buff.Length; i++)
                     {
-                        buffer[i - indexOfNull] = buff[i];
+                        buffer[i - commandEnd] = buff[i];
                     }
 
                     HandleString(text);
@@ -589,7 +586,6 @@ namespace RobotTemplate
                         buff.CopyTo(buffer, 0);
                     }
                 }
-                #endregion
             }
 
             client.GetStream().BeginRead(buffer, offset, buffer.Length - offset, DataReceivedCallback, null);
